@@ -1,0 +1,13 @@
+/// <summary>
+/// Runs before any form or the self-update helper, so every entry path shares the same visual style
+/// and DPI mode.
+/// </summary>
+internal static class ApplicationConfiguration
+{
+    public static void Initialize()
+    {
+        Application.EnableVisualStyles();
+        Application.SetCompatibleTextRenderingDefault(false);
+        Application.SetHighDpiMode(HighDpiMode.SystemAware);
+    }
+}
