@@ -14,7 +14,7 @@ internal static class LauncherMigration
     /// each old copy matches an accepted SHA-256. A copy is backed up before it is deleted. Returns
     /// true if at least one was removed; I/O, access and path errors give false.
     /// </summary>
-    internal static bool TryRemove(string root, string runningExecutable, IReadOnlySet<string>? testHashes = null)
+    internal static bool TryRemove(string root, string runningExecutable, ISet<string>? testHashes = null)
     {
         try
         {

@@ -164,8 +164,8 @@ internal static class LauncherSelfUpdate
         {
             throw new InvalidDataException("Unsafe launcher redirect.");
         }
-        await using (var source = await response.Content.ReadAsStreamAsync())
-        await using (var dest = new FileStream(staged, FileMode.CreateNew, FileAccess.Write, FileShare.None))
+        using (var source = await response.Content.ReadAsStreamAsync())
+        using (var dest = new FileStream(staged, FileMode.CreateNew, FileAccess.Write, FileShare.None))
         {
             var buffer = new byte[1024 * 1024];
             long total = 0;

@@ -308,6 +308,7 @@ internal sealed class PatcherForm : Form
             if (complete)
             {
                 LauncherMigration.TryRemove(_root, Application.ExecutablePath, null);
+                LegacyLauncherCleanup.TryRemove(_root, Application.ExecutablePath);
                 _status.Text = "Client is up to date (" + _manifest.Version + ").";
             }
             else if (!hasClient && _manifest.Base != null)
@@ -350,6 +351,7 @@ internal sealed class PatcherForm : Form
             // and enable Play.
             _pending = Array.Empty<ReleasePackage>();
             LauncherMigration.TryRemove(_root, Application.ExecutablePath, null);
+            LegacyLauncherCleanup.TryRemove(_root, Application.ExecutablePath);
         }
         catch (Exception ex)
         { MessageBox.Show(this, ex.Message, "Update failed", MessageBoxButtons.OK, MessageBoxIcon.Error); _status.Text = "Update failed. You can try again."; }
@@ -373,8 +375,8 @@ internal sealed class PatcherForm : Form
             // When the server sends no Content-Length, the manifest size is used as the progress
             // total; if both are missing the bar stays at 0 while the byte count still advances.
             var total = response.Content.Headers.ContentLength ?? package.ArchiveSize;
-            await using (var source = await response.Content.ReadAsStreamAsync())
-            await using (var target = new FileStream(archive, FileMode.Create, FileAccess.Write, FileShare.None, 1024 * 1024, true))
+            using (var source = await response.Content.ReadAsStreamAsync())
+            using (var target = new FileStream(archive, FileMode.Create, FileAccess.Write, FileShare.None, 1024 * 1024, true))
             {
                 var buffer = new byte[1024 * 1024];
                 long read = 0;
@@ -394,7 +396,7 @@ internal sealed class PatcherForm : Form
             // the SHA-256 comparison as the only integrity check.
             if (package.ArchiveSize > 0 && new FileInfo(archive).Length != package.ArchiveSize) throw new InvalidDataException("Package size mismatch: " + package.Version);
             _status.Text = $"Verifying package {number}/{count} ({package.Version})…";
-            await using (var verify = File.OpenRead(archive))
+            using (var verify = File.OpenRead(archive))
             {
                 // HashDataAsync reads the stream from its current position, which is the start of
                 // a freshly opened file, so the whole archive is hashed.
@@ -455,7 +457,7 @@ internal sealed class PatcherForm : Form
     /// executable, and both stay disabled while busy.
     /// </summary>
     private void SetBusy(bool busy) { _busy = busy; _close.Enabled = !busy; _update.Enabled = !busy && _pending.Count > 0; _play.Enabled = !busy && _pending.Count == 0 && File.Exists(Path.Combine(_root, _config.GameExecutable)); UseWaitCursor = busy; }
-    private static JsonSerializerOptions JsonOptions() => new() { PropertyNameCaseInsensitive = true, PropertyNamingPolicy = JsonNamingPolicy.SnakeCaseLower };
+    internal static JsonSerializerOptions JsonOptions() => new() { PropertyNameCaseInsensitive = true, PropertyNamingPolicy = JsonNamingPolicy.SnakeCaseLower };
     private static string EnsureSlash(string s) => s.EndsWith('/') ? s : s + "/";
     /// <summary>
     /// Example: 1,572,864 bytes is at least 1 MiB but below 1 GiB, so it shows as "1.5 MB".
