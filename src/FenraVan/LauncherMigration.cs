@@ -57,10 +57,15 @@ internal static class LauncherMigration
                 LauncherSelfUpdate.RequireLocalPath(root, backupDir);
                 Directory.CreateDirectory(backupDir);
                 // The backup name carries the hash, so repeated runs reuse one backup per content
-                // instead of piling up copies.
+                // instead of piling up copies. A backup that no longer matches, such as one left
+                // partial by a failed copy, is removed and written again.
                 var backup = Path.Combine(
                     backupDir,
                     Path.GetFileNameWithoutExtension(name) + "-" + hash + ".exe");
+                if (File.Exists(backup) && !LauncherSelfUpdate.Hash(backup).Equals(hash, StringComparison.OrdinalIgnoreCase))
+                {
+                    File.Delete(backup);
+                }
                 // Opening with FileShare.None makes the copy fail with IOException while another
                 // process still uses the old launcher.
                 using (var source = new FileStream(path, FileMode.Open, FileAccess.ReadWrite, FileShare.None))

@@ -39,8 +39,10 @@ internal static class PatcherTests
                 File.WriteAllText(legacy, "unknown old launcher");
                 var hash = LauncherSelfUpdate.Hash(wrapper);
                 var backup = Path.Combine(root, ".omicron-launcher-updates", "legacy-backups", "OmicronPatcher-" + hash + ".exe");
+                Directory.CreateDirectory(Path.GetDirectoryName(backup)!);
+                File.WriteAllText(backup, "accepted");
                 Expect(LauncherMigration.TryRemove(root, running, new HashSet<string> { hash }) &&
-                    !File.Exists(wrapper) && File.Exists(backup) && File.Exists(legacy));
+                    !File.Exists(wrapper) && File.ReadAllText(backup) == "accepted old launcher" && File.Exists(legacy));
             }),
             ("LegacyLauncherCleanup.TryRemove", () =>
             {
