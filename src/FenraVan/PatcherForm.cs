@@ -172,9 +172,9 @@ internal sealed class PatcherForm : Form
             using var glow = new SolidBrush(Color.FromArgb(6, 118, 104, 77));
             g.FillEllipse(glow, 553 - i * 5, 203 - i * 10, 190 + i * 10, 240 + i * 16);
         }
-        using (var fightLightBrush = new LinearGradientBrush(new Rectangle(519, 417, 292, 73), Color.FromArgb(4, 18, 18, 20), Color.FromArgb(215, 10, 11, 13), 90))
+        using (var groundShadowBrush = new LinearGradientBrush(new Rectangle(519, 417, 292, 73), Color.FromArgb(4, 18, 18, 20), Color.FromArgb(215, 10, 11, 13), 90))
         {
-            g.FillRectangle(fightLightBrush, 519, 417, 292, 73);
+            g.FillRectangle(groundShadowBrush, 519, 417, 292, 73);
         }
         g.DrawImage(_hero, _heroBounds);
         // Blend the bottom edge into the card so the model's feet meet the
