@@ -1,10 +1,8 @@
 using System.Diagnostics;
 using System.Drawing.Drawing2D;
-using System.Drawing.Text;
 using System.IO.Compression;
 using System.Net.Http.Headers;
 using System.Reflection;
-using System.Runtime.ExceptionServices;
 using System.Runtime.InteropServices;
 using System.Security.Cryptography;
 using System.Text.Json;
